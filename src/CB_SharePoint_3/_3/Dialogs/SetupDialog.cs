@@ -153,7 +153,7 @@ namespace CB_SharePoint_3._3.Dialogs
 
         private void LoadContentTypes()
         {
-            if (m_Connector == null)
+            if (m_Connector == null || m_Library.SelectedItem == null)
                 return;
             string id = ContentType.Id;
             Fill(m_ContentType, m_Connector.GetContentTypes(Library), contentType => contentType.Id == id);
