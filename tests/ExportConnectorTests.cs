@@ -212,7 +212,7 @@ public class ExportConnectorTests : IDisposable
         finally { Thread.CurrentThread.CurrentCulture = culture; }
 
         Assert.Equal("Document 1: exported\nDocument 2: exported\n", output.Replace("\r", ""));
-        Assert.True(File.ReadAllText(Stored("B1/Beta/00000002.pdf")).StartsWith("%PDF-"));
+        Assert.StartsWith("%PDF-", File.ReadAllText(Stored("B1/Beta/00000002.pdf")));
         XElement item = XElement.Load(Stored("B1/ACME/00000001.pdf.item.xml"));
         Assert.Equal(new[] { "Invoice", "1234.5", "2026-03-15T00:00:00.000", "Offer" },
             new[] { (string)item.Attribute("ContentType") }.Concat(item.Elements().OrderBy(field => (string)field.Attribute("Name")).Select(field => field.Value)));
