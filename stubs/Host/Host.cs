@@ -111,7 +111,7 @@ namespace Host
         public int PageCount => m_Pages.Length;
         public IPage GetPage(int index) { return new Page(m_Pages[index]); }
         public int IndexDataCount => m_Batch.IndexFields.Length;
-        public string GetIndexDataValue(int index) { return index < m_Values.Length ? m_Values[index] : null; }
+        public string GetIndexDataValue(int index) { return index >= 0 && index < m_Values.Length ? m_Values[index] : null; }
         public string GetIndexDataValue(string label) { return GetIndexDataValue(Array.FindIndex(m_Batch.IndexFields, field => field.Label == label)); }
     }
 
