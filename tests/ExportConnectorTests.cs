@@ -246,9 +246,9 @@ public class ExportConnectorTests : IDisposable
     public void UploadTimeoutIsLoggedAndRetriedOnceOtherFailuresRethrown()
     {
         m_Server.Dispose();
-        m_Server = Start(3);
+        m_Server = Start(6);
         string logRoot = Utilities.GetSpecialName(Utilities.SpecialName.ExportLogDirectory, "SharePoint");
-        string output = Release(Settings(settings => settings.Timeout = 1), "ACME;A;01/02/2026;1;", "ACME;B;2026-01-02;1;");
+        string output = Release(Settings(settings => settings.Timeout = 3), "ACME;A;01/02/2026;1;", "ACME;B;2026-01-02;1;");
 
         Assert.Equal("Document 1: exported\nDocument 2: String was not recognized as a valid DateTime.\n", output.Replace("\r", ""));
         Assert.True(File.Exists(Stored("B1/ACME/00000001.pdf")));

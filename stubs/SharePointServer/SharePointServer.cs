@@ -61,7 +61,7 @@ namespace SharePointServer
                 HttpListenerContext context;
                 try { context = m_Listener.GetContext(); }
                 catch (Exception) { return; }
-                ThreadPool.QueueUserWorkItem(state => Answer(context));
+                new Thread(() => Answer(context)) { IsBackground = true }.Start();
             }
         }
 
