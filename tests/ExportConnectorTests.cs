@@ -200,6 +200,11 @@ public class ExportConnectorTests : IDisposable
             Find<Button>(form, "Cancel").PerformClick();
         });
         Assert.Equal(m_Server.Url, Read(file).Url);
+
+        // Connect's error log in a folder that takes no new file, even for root, gives up with the error.
+        var logging = System.Threading.Tasks.Task.Run(() => Record.Exception(() => LogException.WriteException("/proc", new Exception("refused"))));
+        Assert.True(logging.Wait(5000));
+        Assert.NotNull(logging.Result);
     }
 
     [Fact]

@@ -194,7 +194,7 @@ namespace CB_SharePoint_3._3 {
         /// Days are not shown. Example: 65,250 ms gives "0:01:05.250".
         /// </summary>
         private static string FormatSpan(TimeSpan span) {
-            return string.Format("{0}:{1:00}:{2:00}.{3:0}", span.Hours, span.Minutes, span.Seconds, span.Milliseconds);
+            return string.Format("{0}:{1:00}:{2:00}.{3:000}", span.Hours, span.Minutes, span.Seconds, span.Milliseconds);
         }
 
         public object StartDocument(IDocument doc)

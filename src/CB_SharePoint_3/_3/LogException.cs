@@ -32,7 +32,8 @@ namespace CB_SharePoint_3._3
         }
         /// <summary>
         /// The file name follows yyyy-MM-dd HH-mm-ss-fff.txt in invariant culture. The loop retries
-        /// the same name until it opens. The caller must dispose the returned writer.
+        /// the same name, 50 ms apart, and gives up with the error of the tenth try. The caller must
+        /// dispose the returned writer.
         /// </summary>
         private static StreamWriter WriteHeader(string logFolder)
         {
@@ -40,6 +41,7 @@ namespace CB_SharePoint_3._3
             Utilities.CreateDirectory(logFolder);
             string now_str;
             StreamWriter streamWriter;
+            int tries = 0;
             while (true)
             {
                 try
@@ -47,7 +49,7 @@ namespace CB_SharePoint_3._3
                     now_str = now.ToString("yyyy-MM-dd HH-mm-ss-fff", CultureInfo.InvariantCulture);
                     streamWriter = File.AppendText(Path.Combine(logFolder, now_str + ".txt"));
                 }
-                catch (Exception) { continue; }
+                catch (Exception) { if (++tries == 10) throw; System.Threading.Thread.Sleep(50); continue; }
                 break;
             }
             AssemblyName assname = Assembly.GetAssembly(typeof(LogException)).GetName();
