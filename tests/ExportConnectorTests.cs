@@ -53,7 +53,7 @@ public class ExportConnectorTests : IDisposable
         settings.Url = m_Server.Url;
         settings.UserName = "alice";
         settings.Password = "secret";
-        settings.Library = new Library("Documents", "{3f2a6c1e-8b4d-4e6a-9c2f-1d5e7b9a0c34}", Library.BaseTpe.DocumentLibrary);
+        settings.Library = new Library("Documents", "{3f2a6c1e-8b4d-4e6a-9c2f-1d5e7b9a0c34}", Library.ListBaseType.DocumentLibrary);
         settings.ContentType = new ContentType("Invoice", InvoiceId);
         settings.DocumentName = "<BatchName>\"/\"<IndexField[1]>\"/\"<DocNumberWithZero[8]>";
         settings.DateFormat = "MM/DD/YYYY";
@@ -127,7 +127,7 @@ public class ExportConnectorTests : IDisposable
                 serializer.Write(true);
             }
             serializer.Write(PdfId);
-            new Library("Docs", "{1}", Library.BaseTpe.DocumentLibrary).Serialize(serializer);
+            new Library("Docs", "{1}", Library.ListBaseType.DocumentLibrary).Serialize(serializer);
             serializer.Write("<BatchName>");
             new ContentType("Invoice", InvoiceId).Serialize(serializer);
             serializer.Write(1);

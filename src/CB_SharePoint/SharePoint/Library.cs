@@ -8,14 +8,14 @@ namespace CB_SharePoint.SharePoint
 
 		internal readonly string Id;
 		internal readonly string Name;
-		internal readonly BaseTpe BaseType;
+		internal readonly ListBaseType BaseType;
 
 		internal Library()
-			: this("", "", BaseTpe.None)
+			: this("", "", ListBaseType.None)
 		{
 		}
 
-		internal Library(string name, string id, BaseTpe baseType)
+		internal Library(string name, string id, ListBaseType baseType)
 		{
 			Name = name;
 			Id = id;
@@ -51,7 +51,7 @@ namespace CB_SharePoint.SharePoint
 			return Name;
 		}
 
-		public enum BaseTpe
+		public enum ListBaseType
 		{
 			None = -1,
 			GenericList = 0,

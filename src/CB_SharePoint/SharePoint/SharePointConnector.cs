@@ -129,13 +129,13 @@ namespace CB_SharePoint.SharePoint
 			return m_Lists.GetListCollection().ChildNodes.Cast<XmlNode>()
 				.Select(node => new { node, attributes = node.Attributes })
 				.Where(e => !Convert.ToBoolean(e.attributes["Hidden"].Value))
-				.Select(e => new { e, baseType = Convert.ToInt32(e.attributes["BaseType"].Value) })
-				.Where(e => e.baseType == 3 || // DiscusionBoard
-							e.baseType == 1 || // DocumentLibrary
-							e.baseType == 0 || // GenericList
-							e.baseType == 5 || // Issue
-							e.baseType == 4)   // Survey
-				.Select(e => new Library(e.e.attributes["Title"].Value, e.e.attributes["Name"].Value, (Library.BaseTpe)e.baseType))
+				.Select(e => new { e, baseType = (Library.ListBaseType)Convert.ToInt32(e.attributes["BaseType"].Value) })
+				.Where(e => e.baseType == Library.ListBaseType.DiscussionBoard ||
+							e.baseType == Library.ListBaseType.DocumentLibrary ||
+							e.baseType == Library.ListBaseType.GenericList ||
+							e.baseType == Library.ListBaseType.Issue ||
+							e.baseType == Library.ListBaseType.Survey)
+				.Select(e => new Library(e.e.attributes["Title"].Value, e.e.attributes["Name"].Value, e.baseType))
 				.ToArray();
 		}
 
