@@ -299,8 +299,8 @@ namespace CB_SharePoint.SharePoint
 				}
 			}
 
-			var url1 = string.Format("{0}/{1}", m_Uri.ToString().Trim('/'), sharePointFileName);
-			uint res = m_Copy.CopyIntoItems(sourceFileName, new string[] { url1 }, fields.ToArray(), System.IO.File.ReadAllBytes(sourceFileName), out CopyResult[] copyResult);
+			var destinationUrl = string.Format("{0}/{1}", m_Uri.ToString().Trim('/'), sharePointFileName);
+			uint res = m_Copy.CopyIntoItems(sourceFileName, new string[] { destinationUrl }, fields.ToArray(), System.IO.File.ReadAllBytes(sourceFileName), out CopyResult[] copyResult);
 
 			// Both the call result and the per-item result must be zero; only one destination is
 			// sent, so copyResult[0] is the only entry.
@@ -311,7 +311,7 @@ namespace CB_SharePoint.SharePoint
 
 			// The content type cannot be set through the copy, so the new item's ID is looked up
 			// and set in a second update.
-			m_SiteData.GetURLSegments(url1, out string listID, out string webID, out string folderUrl, out string documentItemID);
+			m_SiteData.GetURLSegments(destinationUrl, out string webID, out string bucketID, out string listID, out string documentItemID);
 			var updates = new XmlDocument().CreateElement("Batch");
 			updates.SetAttribute("OnError", "Continue");
 			updates.SetAttribute("ListVersion", "1");
