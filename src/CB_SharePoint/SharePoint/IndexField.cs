@@ -21,9 +21,9 @@ namespace CB_SharePoint.SharePoint
 			InternalName = attributes["Name"].Value;
 			FieldType = attributes["Type"].Value;
 
-			// The enum value is discarded; the parse only makes construction throw when the Type
-			// attribute is not a FieldType name.
-			FieldType fieldType = (FieldType)Enum.Parse(typeof(FieldType), attributes["Type"].Value);
+			// The parse only makes construction throw when the Type attribute is not a FieldType
+			// name.
+			Enum.Parse(typeof(FieldType), attributes["Type"].Value);
 		}
 
 		public override string ToString()

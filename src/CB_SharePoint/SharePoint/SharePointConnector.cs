@@ -47,9 +47,8 @@ namespace CB_SharePoint.SharePoint
 					var onlineHelper = new OnlineHelper(m_Uri, userName, password);
 					cookies = onlineHelper.CookieContainer;
 				}
-				catch (System.Exception ex)
+				catch (System.Exception)
 				{
-					var message = ex.Message;
 				}
 
 
@@ -110,7 +109,7 @@ namespace CB_SharePoint.SharePoint
 					if (code == HttpStatusCode.NotFound)
 						throw new System.Exception("No SharePoint server found at this URL.", ex);
 				}
-				throw new System.Exception("" + action + ex.Message, ex);
+				throw new System.Exception(action + ex.Message, ex);
 			}
 			catch (System.Exception ex)
 			{
@@ -177,7 +176,7 @@ namespace CB_SharePoint.SharePoint
 				{
 					try
 					{
-						fields.Add((attributes["DisplayName"]).Value, new IndexField(attributes));
+						fields.Add(attributes["DisplayName"].Value, new IndexField(attributes));
 					}
 					catch (System.Exception)
 					{

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -136,7 +137,7 @@ namespace CB_SharePoint_3._3 {
                 string contentTypeName = doc.GetIndexDataValue(m_Settings.ContentTypeField);
                 // The name must match exactly. If nothing matches, this document stops with an
                 // exception.
-                ct = System.Linq.Enumerable.FirstOrDefault(m_ContentTypes, contentType => contentType.Name == contentTypeName);
+                ct = m_ContentTypes.FirstOrDefault(contentType => contentType.Name == contentTypeName);
                 if (ct == null) {
                     throw new Exception("Content type not found: " + contentTypeName);
                 }
@@ -292,7 +293,7 @@ namespace CB_SharePoint_3._3 {
             m_LibraryRootFolder = m_Connector.RootFolder(m_Settings.Library);
             try {
                 if (!string.IsNullOrEmpty(m_Settings.ContentTypeField)) { // Means: Automatically get value
-                    IIndexField indexField = System.Linq.Enumerable.FirstOrDefault((System.Collections.Generic.IEnumerable<IIndexField>)m_IndexFields, (IIndexField field) => field.Label == m_Settings.ContentTypeField);
+                    IIndexField indexField = m_IndexFields.FirstOrDefault(field => field.Label == m_Settings.ContentTypeField);
 					if (indexField == null)
 						throw new Exception ("Express index field '" + m_Settings.ContentTypeField + "', as defined for the content type in the export setup dialog box, does not exist.");
                     // Read in list of content types
@@ -312,9 +313,9 @@ namespace CB_SharePoint_3._3 {
             IndexField[] ctIndexFields = m_Connector.GetIndexFields(m_Settings.Library, contentType);
             foreach (KeyValuePair<string, string> kvp in m_Settings.IndexFieldMapping)
                 if (!string.IsNullOrEmpty(kvp.Value)) {
-                    if (System.Linq.Enumerable.All((System.Collections.Generic.IEnumerable<IndexField>) ctIndexFields, (IndexField indexField) => indexField.Id != kvp.Key))
+                    if (ctIndexFields.All(indexField => indexField.Id != kvp.Key))
                         throw new Exception("Invalid 'Index Fields' mapping. See in the export setup dialog box.");
-                    if (System.Linq.Enumerable.All((System.Collections.Generic.IEnumerable<IIndexField>)m_IndexFields, (IIndexField indexField) => indexField.Label != kvp.Value))
+                    if (m_IndexFields.All(indexField => indexField.Label != kvp.Value))
                         throw new Exception("Express index field '" + kvp.Value + "', as defined in the export setup dialog box, does not exist.");
                 }
             return ctIndexFields;
