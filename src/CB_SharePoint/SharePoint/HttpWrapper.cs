@@ -75,7 +75,7 @@ namespace CB_SharePoint.SharePoint
         {
             // ContentLength must be the UTF-8 byte count, not the string length, because
             // multi-byte characters would differ.
-            var fRawRequest = new UTF8Encoding().GetBytes(xmlRequest);
+            var rawRequest = new UTF8Encoding().GetBytes(xmlRequest);
 
             var request = (HttpWebRequest)WebRequest.Create(command);
 
@@ -85,12 +85,12 @@ namespace CB_SharePoint.SharePoint
             request.KeepAlive = false;
             request.ContentType = "application/soap+xml; type=entry";
             request.Method = "POST";
-            request.ContentLength = fRawRequest.Length;
+            request.ContentLength = rawRequest.Length;
 
             // The body must be written and the stream closed before GetResponse is called in
             // XmlReply.
             using (Stream requestStream = request.GetRequestStream())
-                requestStream.Write(fRawRequest, 0, fRawRequest.Length);
+                requestStream.Write(rawRequest, 0, rawRequest.Length);
 
             return XmlReply(request);
         }

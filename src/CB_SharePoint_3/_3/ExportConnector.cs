@@ -348,8 +348,8 @@ namespace CB_SharePoint_3._3 {
             result.Add("CB.Exp.Bin", dependentFiles);
 
             // there are only a limited set of release scripts that need this module as dependent file. here there is only one.
-            string[] doll = new string[] { "CB_ProductInfo.dll" };
-            result.Add("CB.Exp.Bin.DelIfLast", doll);
+            string[] deleteIfLastFiles = new string[] { "CB_ProductInfo.dll" };
+            result.Add("CB.Exp.Bin.DelIfLast", deleteIfLastFiles);
 
             return result;
         }

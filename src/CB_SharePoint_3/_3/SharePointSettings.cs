@@ -128,7 +128,7 @@ namespace CB_SharePoint_3._3
             return new SharePointSettings(stringId, input);
         }
 
-        internal void Serialize(string StringId, System.IO.Stream output)
+        internal void Serialize(string stringId, System.IO.Stream output)
         {
             using (Serializer serializer = new Serializer(output))
             {
